@@ -1,0 +1,15 @@
+using System.Windows;
+using DxClusterApi;
+
+namespace DxClusterWpf
+{
+    public partial class App : Application
+    {
+        /// <summary>
+        /// The first window comes from StartupUri in App.xaml.
+        /// </summary>
+        public App()
+        {
+        }
+    }
+}
