@@ -199,8 +199,8 @@ public async Task ConnectAsync(string host, int port, string? login = null, stri
 
             try
             {
-                // There is one release per queued spot, plus one on disconnect. Cancellation ends
-                // the enumeration without throwing.
+                // There is one release per queued spot, plus one when the read loop ends and one
+                // on disconnect. Cancellation ends the enumeration without throwing.
                 await _spotSignal.WaitAsync(cancellationToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
@@ -252,6 +252,8 @@ public async Task ConnectAsync(string host, int port, string? login = null, stri
                 // DisconnectAsync.
                 _isConnected = false;
             }
+            // Wakes a waiting GetSpotsAsync, so that it ends once the queue is empty.
+            _spotSignal.Release();
         }
     }
 }
