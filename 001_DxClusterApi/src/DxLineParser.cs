@@ -16,7 +16,7 @@ internal static partial class DxLineParser
     /// dx=JA1XYZ, comment=CQ, time=1234Z.
     /// </summary>
     [GeneratedRegex(
-        @"^\s*DX\s+de\s+(?<de>[^:]+):?\s+(?<freq>\d+(?:\.\d+)?)\s+(?<dx>\S+)\s*(?<comment>.*?)(?:\s+(?<time>\d{3,4}Z?))?\s*$",
+        @"^\s*DX\s+de\s+(?<de>[^:]+):?\s+(?<freq>\d+(?:\.\d+)?)\s+(?<dx>\S+)(?<comment>.*?)(?:\s+(?<time>\d{3,4}Z?))?\s*$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled)]
     private static partial Regex CreateRegex();
 

@@ -10,18 +10,17 @@ public class DxLineParserTests
         return spot!;
     }
 
-    [Fact]
-    public void ColonAfterSpotterIsOptionalAndTimeMayLackZ()
+    [Theory]
+    [InlineData("DX de K1ABC: 14025.0 JA1XYZ CQ 1234Z", "CQ")]
+    [InlineData("DX de K1ABC 14025.0 JA1XYZ CQ 1234", "CQ")]
+    [InlineData("DX de K1ABC:  14025.0  JA1XYZ   1234Z", "")]
+    public void ColonCommentAndZAreOptional(string line, string comment)
     {
-        var withColon = Parse("DX de K1ABC: 14025.0 JA1XYZ CQ 1234Z");
-        var bare = Parse("DX de K1ABC 14025.0 JA1XYZ CQ 1234");
-        foreach (var spot in new[] { withColon, bare })
-        {
-            Assert.Equal(("K1ABC", 14025.0, "JA1XYZ", "CQ"), (spot.Spotter, spot.Frequency, spot.DxCall, spot.Comment));
-            Assert.Equal((12, 34), (spot.TimestampUtc.Hour, spot.TimestampUtc.Minute));
-        }
-        Assert.Equal("DX de K1ABC: 14025 JA1XYZ CQ 1234Z", withColon.ToString());
-        Assert.Equal("DX de K1ABC 14025.0 JA1XYZ CQ 1234", bare.RawLine);
+        var spot = Parse(line);
+        Assert.Equal(("K1ABC", 14025.0, "JA1XYZ", comment), (spot.Spotter, spot.Frequency, spot.DxCall, spot.Comment));
+        Assert.Equal((12, 34), (spot.TimestampUtc.Hour, spot.TimestampUtc.Minute));
+        Assert.Equal(line, spot.RawLine);
+        Assert.Equal($"DX de K1ABC: 14025 JA1XYZ {comment} 1234Z", spot.ToString());
     }
 
     [Fact]
