@@ -50,6 +50,11 @@ public async Task ConnectAsync(string host, int port, string? login = null, stri
     catch (Exception ex)
     {
         Console.WriteLine(ex);
+        // A failed attempt releases its socket and token source, so a retry starts clean.
+        tcp.Dispose();
+        _tcpClient = null;
+        _cts?.Dispose();
+        _cts = null;
         throw;
     }
 
@@ -90,7 +95,9 @@ public async Task ConnectAsync(string host, int port, string? login = null, stri
         Task? readTask;
         lock (_stateLock)
         {
-            if (!_isConnected)
+            // After the node has closed the connection the flag is already clear, but the streams
+            // are still open, so only a client that holds no connection returns here.
+            if (!_isConnected && _tcpClient == null)
                 return;
 
             _isConnected = false;

@@ -48,9 +48,10 @@ internal static partial class DxLineParser
                 ? timeStr[..^1]
                 : timeStr;
 
-            // Only four-digit times are used. A three-digit time falls back to the current time.
-            // Packed 1234 gives hh=12, mm=34.
-            if (timeNoZ.Length == 4 && int.TryParse(timeNoZ, out var packed))
+            // Only four-digit times that are a clock time are used. A three-digit time, or one such
+            // as 2460, falls back to the current time. Packed 1234 gives hh=12, mm=34.
+            if (timeNoZ.Length == 4 && int.TryParse(timeNoZ, out var packed)
+                && packed / 100 < 24 && packed % 100 < 60)
             {
                 var hh = packed / 100;
                 var mm = packed % 100;

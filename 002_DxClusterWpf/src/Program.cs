@@ -76,9 +76,8 @@ namespace DxClusterWpf
                     return;
                 }
 
-                // The appended newline makes a blank login "\n", which IsNullOrWhiteSpace still
-                // treats as empty, so no login is sent.
-                string? login = LoginTextBox.Text.Trim() + "\n";
+                // A blank login is sent as none.
+                string? login = LoginTextBox.Text.Trim();
 
                 _client = new DxClusterClient();
                 _cts = new CancellationTokenSource();

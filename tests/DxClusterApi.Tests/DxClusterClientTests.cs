@@ -28,6 +28,7 @@ public class DxClusterClientTests
         }
 
         public Task<string?> ReadLineAsync() => Reader.ReadLineAsync().WaitAsync(Bound);
+        public void EndSending() => _peer!.Client.Shutdown(SocketShutdown.Send);
 
         public void Dispose()
         {
@@ -37,7 +38,7 @@ public class DxClusterClientTests
     }
 
     [Fact]
-    public async Task SessionLogsInYieldsSpotsSendsCommandsAndEndsWhenTheNodeCloses()
+    public async Task SessionLogsInYieldsSpotsSendsCommandsAndEndsAndClosesWhenTheNodeCloses()
     {
         using var node = new Node();
         await using var client = new DxClusterClient();
@@ -62,10 +63,12 @@ public class DxClusterClientTests
             spots.Add(enumerator.Current);
         var waiting = enumerator.MoveNextAsync().AsTask();
         Assert.False(waiting.IsCompleted);
-        node.Dispose();
+        node.EndSending();
         Assert.False(await waiting.WaitAsync(Bound));
 
         Assert.False(client.IsConnected);
+        await client.DisconnectAsync(); // still closes the connection
+        Assert.Null(await node.ReadLineAsync());
         Assert.Equal(new[] { "K1ABC", "W2DEF" }, spots.Select(s => s.Spotter));
         Assert.Equal(new[] { "JA1XYZ", "DL1AA" }, spots.Select(s => s.DxCall));
         Assert.Equal(new[] { 14025.0, 7010.5 }, spots.Select(s => s.Frequency));

@@ -24,11 +24,11 @@ public class DxLineParserTests
     }
 
     [Fact]
-    public void ThreeDigitTimeFallsBackToNowAndAFutureTimeIsYesterday()
+    public void ThreeDigitOrNoClockTimeFallsBackToNowAndAFutureTimeIsYesterday()
     {
         var now = DateTimeOffset.UtcNow;
-        var threeDigits = Parse("DX de K1ABC: 14025.0 JA1XYZ CQ 123Z");
-        Assert.InRange(threeDigits.TimestampUtc, now.AddMinutes(-1), now.AddMinutes(1));
+        foreach (var time in new[] { "123Z", "2460Z", "1275" })
+            Assert.InRange(Parse($"DX de K1ABC: 14025.0 JA1XYZ CQ {time}").TimestampUtc, now.AddMinutes(-1), now.AddMinutes(1));
 
         // 13 hours ahead on the clock reads as 11 hours ago, whether or not that crosses midnight.
         var ahead = now.AddHours(13);
