@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Threading;
 using DxClusterApi;
 using Polly;
 using Polly.Retry;
@@ -77,7 +73,7 @@ namespace DxClusterWpf
                 }
 
                 // A blank login is sent as none.
-                string? login = LoginTextBox.Text.Trim();
+                string login = LoginTextBox.Text.Trim();
 
                 _client = new DxClusterClient();
                 _cts = new CancellationTokenSource();
