@@ -75,10 +75,10 @@ public async Task ConnectAsync(string host, int port, string? login = null, stri
 
     if (!string.IsNullOrWhiteSpace(login))
     {
-        await SendAsync(login!, cancellationToken).ConfigureAwait(false);
+        await SendAsync(login, cancellationToken).ConfigureAwait(false);
         if (!string.IsNullOrWhiteSpace(password))
         {
-            await SendAsync(password!, cancellationToken).ConfigureAwait(false);
+            await SendAsync(password, cancellationToken).ConfigureAwait(false);
         }
     }
 

@@ -41,7 +41,7 @@ internal static partial class DxLineParser
             return false;
 
         DateTimeOffset timestamp;
-        if (!string.IsNullOrEmpty(timeStr) && timeStr.Length is >= 3)
+        if (!string.IsNullOrEmpty(timeStr) && timeStr.Length >= 3)
         {
             // время может быть с Z или без
             var timeNoZ = timeStr.EndsWith("Z", StringComparison.OrdinalIgnoreCase)
